@@ -205,7 +205,7 @@ namespace ValvoVio.WebInstaller
             {
                 Directory.CreateDirectory(workDir);
                 Step(Localizer.Localize("جاري البحث عن أحدث إصدار...","Looking for the latest version..."));
-                ReleaseManifest manifest=ReleaseManifest.Parse(DownloadText("https://downloads.example/releases/latest.json"));
+                ReleaseManifest manifest=ReleaseManifest.Parse(DownloadText(BuildConfig.ManifestUrl));
 
                 string installed=InstalledVersion();
                 if(installed.Length>0 && CompareVersions(installed,manifest.Version)>=0)

@@ -13,6 +13,26 @@ using System.Windows.Forms;
 
 namespace ValvoVio.WebInstaller
 {
+    internal static class Program
+    {
+        /// <summary>
+        /// With --update it runs the background updater and returns its exit code; otherwise it
+        /// shows the installer window.
+        /// </summary>
+        [STAThread]
+        private static int Main(string[] args)
+        {
+            Options options = new Options(args);
+            if (options.Update)
+            {
+                return Updater.Run();
+            }
+            Application.EnableVisualStyles();
+            Application.Run(new InstallerForm(options));
+            return 0;
+        }
+    }
+
     internal static class Updater
     {
         public static int Run()

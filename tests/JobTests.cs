@@ -1,0 +1,90 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using ValvoVio.WebInstaller;
+using Xunit;
+
+namespace ValvoVio.WebInstaller.Tests
+{
+    public class JobTests
+    {
+        /// <summary>
+        /// Runs the window as Main does and returns the title it shows when it closes; watch, if
+        /// given, sees the window every 100 ms on its own thread.
+        /// </summary>
+        internal static string RunWindow(Action<InstallerForm,Scene> watch,params string[] args)
+        {
+            string title=null;
+            var thread=new Thread(delegate()
+            {
+                var form=new InstallerForm(new Options(args));
+                var scene=(Scene)typeof(InstallerForm).GetField("scene",BindingFlags.NonPublic|BindingFlags.Instance).GetValue(form);
+                form.FormClosed+=delegate{ title=scene.Title; };
+                var timer=new System.Windows.Forms.Timer { Interval=100 };
+                if(watch!=null) timer.Tick+=delegate{ watch(form,scene); };
+                timer.Start();
+                Application.Run(form);
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            Assert.True(thread.Join(90000),"the window didn't close itself");
+            return title;
+        }
+
+        [Fact]
+        public void DemoRunsToInstalledAndClosesItself()
+        {
+            Assert.Equal("ValvoVio is installed",RunWindow(null,"--demo"));
+        }
+
+        [Fact]
+        public void WindowInstallsTheReleaseAndClosesItself()
+        {
+            using(new Release())
+            {
+                Assert.Equal("ValvoVio is installed",RunWindow(null));
+                Assert.Equal("3.6.2",InstallerForm.InstalledVersion());
+                Assert.Equal("3.6.2",File.ReadAllText(Path.Combine(Release.Data,"app","version.txt")));
+                Assert.False(Directory.Exists(Path.Combine(Path.GetTempPath(),"ValvoVioInstaller")));
+            }
+        }
+
+        [Fact]
+        public void WindowRefusesAChangedDownloadThenTriesAgain()
+        {
+            using(var release=new Release())
+            {
+                byte[] zip=File.ReadAllBytes(release.Zip);
+                zip[zip.Length-1]^=1;
+                File.WriteAllBytes(release.Zip,zip);
+                string failure=null;
+                string title=RunWindow((form,scene) =>
+                {
+                    if(scene.Phase!=Phase.Failed || failure!=null) return;
+                    failure=scene.Detail;
+                    zip[zip.Length-1]^=1;
+                    File.WriteAllBytes(release.Zip,zip);
+                    typeof(InstallerForm).GetMethod("OnKeyDown",BindingFlags.NonPublic|BindingFlags.Instance)
+                        .Invoke(form,new object[] { new KeyEventArgs(Keys.Return) });
+                });
+                Assert.StartsWith("The download doesn't match the signed release.",failure);
+                Assert.Equal("ValvoVio is installed",title);
+            }
+        }
+
+        [Fact]
+        public void UpdaterInstallsThenReportsUpToDate()
+        {
+            using(new Release())
+            {
+                Assert.Equal("done",Release.Update()["state"]);
+                Assert.Equal("3.6.2",InstallerForm.InstalledVersion());
+                var status=Release.Update();
+                Assert.Equal("uptodate",status["state"]);
+                Assert.Equal("3.6.2",status["version"]);
+            }
+        }
+    }
+}
