@@ -56,16 +56,13 @@ namespace ValvoVio.WebInstaller.Tests
         {
             using(var release=new Release())
             {
-                byte[] zip=File.ReadAllBytes(release.Zip);
-                zip[zip.Length-1]^=1;
-                File.WriteAllBytes(release.Zip,zip);
+                release.ChangeZip();
                 string failure=null;
                 string title=RunWindow((form,scene) =>
                 {
                     if(scene.Phase!=Phase.Failed || failure!=null) return;
                     failure=scene.Detail;
-                    zip[zip.Length-1]^=1;
-                    File.WriteAllBytes(release.Zip,zip);
+                    release.ChangeZip();
                     typeof(InstallerForm).GetMethod("OnKeyDown",BindingFlags.NonPublic|BindingFlags.Instance)
                         .Invoke(form,new object[] { new KeyEventArgs(Keys.Return) });
                 });

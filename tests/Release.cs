@@ -57,6 +57,14 @@ namespace ValvoVio.WebInstaller.Tests
             Clean();
         }
 
+        /// <summary>Changes the zip on disk after its manifest was signed; a second call restores it.</summary>
+        internal void ChangeZip()
+        {
+            byte[] zip=File.ReadAllBytes(Zip);
+            zip[zip.Length-1]^=1;
+            File.WriteAllBytes(Zip,zip);
+        }
+
         internal static void Clean()
         {
             if(Directory.Exists(Data)) Directory.Delete(Data,true);

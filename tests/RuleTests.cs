@@ -82,9 +82,7 @@ namespace ValvoVio.WebInstaller.Tests
         {
             using(var release=new Release())
             {
-                byte[] zip=File.ReadAllBytes(release.Zip);
-                zip[zip.Length-1]^=1;
-                File.WriteAllBytes(release.Zip,zip);
+                release.ChangeZip();
                 var status=Release.Update();
                 Assert.Equal("failed",status["state"]);
                 Assert.Equal("The download doesn't match the signed release.",status["message"]);
