@@ -27,6 +27,7 @@ namespace ValvoVio.WebInstaller
         double closeAt = -1;
         volatile bool cancelled;
         Thread worker;
+        Process engineProcess;
         bool finished;
         bool succeeded;
         int installSteps;
@@ -75,14 +76,19 @@ namespace ValvoVio.WebInstaller
             Shown+=delegate{ Start(); };
             FormClosing+=delegate(object sender,FormClosingEventArgs e)
             {
-                // Asks only while a run is still in progress. A yes only sets the flag, and the
-                // worker stops at its next check of it.
+                // Asks only while a run is still in progress. A yes sets the flag, and the worker
+                // stops at its next check of it; a running engine, which the worker only waits on,
+                // is stopped here.
                 if(worker!=null && worker.IsAlive && !finished && !cancelled)
                 {
                     if(Ask(Localizer.Localize("هل تريد إلغاء التثبيت؟","Cancel the installation?"),
                         MessageBoxButtons.YesNo,MessageBoxIcon.Question)!=DialogResult.Yes)
                         e.Cancel=true;
-                    else cancelled=true;
+                    else
+                    {
+                        cancelled=true;
+                        try { engineProcess?.Kill(); } catch(Exception) { }
+                    }
                 }
             };
             // After a failure or cancel the downloaded files stay in the work folder.
@@ -440,7 +446,7 @@ namespace ValvoVio.WebInstaller
             startInfo.CreateNoWindow=true;
             startInfo.WorkingDirectory=workDir;
             string lastLine="";
-            using(var process=Process.Start(startInfo))
+            using(var process=engineProcess=Process.Start(startInfo))
             {
                 while(!process.WaitForExit(300))
                     lastLine=ShowEngineProgress(progressFile,version,lastLine);

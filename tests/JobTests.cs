@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -68,6 +69,30 @@ namespace ValvoVio.WebInstaller.Tests
                 });
                 Assert.StartsWith("The download doesn't match the signed release.",failure);
                 Assert.Equal("ValvoVio is installed",title);
+            }
+        }
+
+        [Fact]
+        public void WindowCancelledWhileTheEngineRunsInstallsNothing()
+        {
+            using(new Release())
+            {
+                bool closed=false;
+                RunWindow((form,scene) =>
+                {
+                    // The cancel question is open: answer Yes. The window is closed from its message
+                    // loop, as the × does, so this keeps being called while the question is open.
+                    var question=Application.OpenForms.Cast<Form>().FirstOrDefault(open => open!=form);
+                    if(question!=null) question.Controls.OfType<Button>().First(button => button.Text=="Yes").PerformClick();
+                    else if(!closed && scene.Title.StartsWith("Installing") && File.Exists(Path.Combine(Path.GetTempPath(),"ValvoVioInstaller","progress.log")))
+                    {
+                        closed=true;
+                        form.BeginInvoke(new Action(form.Close));
+                    }
+                });
+                // Time for the engine stand-in to finish, had it gone on.
+                Thread.Sleep(3000);
+                Assert.Equal("",InstallerForm.InstalledVersion());
             }
         }
 
