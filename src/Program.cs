@@ -37,9 +37,9 @@ namespace ValvoVio.WebInstaller
     {
         public static int Run()
         {
-            string engine = Path.GetFullPath(Application.ExecutablePath);
+            string executable = Path.GetFullPath(Application.ExecutablePath);
             // Removes the copy that a previous run moved aside, if one is left.
-            InstallerForm.TryDelete(engine + ".old");
+            InstallerForm.TryDelete(executable + ".old");
             string request = Path.Combine(Shared, "request.json");
             // Runs only when a request file exists. Without one it exits with 0 and writes no
             // status.
@@ -59,7 +59,7 @@ namespace ValvoVio.WebInstaller
                 // The request is consumed before any work starts, so a failed run isn't retried
                 // until a new request appears.
                 InstallerForm.TryDelete(request);
-                string work = Path.Combine(Path.GetDirectoryName(engine), "work");
+                string work = Path.Combine(Path.GetDirectoryName(executable), "work");
                 string version = "";
                 try
                 {
@@ -108,7 +108,7 @@ namespace ValvoVio.WebInstaller
                     }
                     // Windows lets a running EXE move aside. Swap it out for the duration
                     // of the install, and back however it ends.
-                    File.Move(engine, engine + ".old");
+                    File.Move(executable, executable + ".old");
                     try
                     {
                         RunEngine(extractedEngine, zip, work, version);
@@ -117,9 +117,9 @@ namespace ValvoVio.WebInstaller
                     {
                         // The moved-aside copy is restored only when nothing new sits at the
                         // original path. Otherwise the copy stays until the next start removes it.
-                        if (!File.Exists(engine))
+                        if (!File.Exists(executable))
                         {
-                            File.Move(engine + ".old", engine);
+                            File.Move(executable + ".old", executable);
                         }
                     }
                     Status("done", version, "");
