@@ -329,9 +329,8 @@ namespace ValvoVio.WebInstaller
                 "حفظ الإعدادات...","تسجيل خدمة ويندوز...","إنشاء الاختصارات...","تشغيل الخدمة..."};
             for(int i=0;i<steps.Length;i++)
             {
-                string text=steps[i];
                 if(cancelled) return;
-                EngineStep(version,text);
+                EngineStep(version,steps[i]);
                 Thread.Sleep(700);
             }
             Done(Localizer.Localize("تم تثبيت ValvoVio","ValvoVio is installed"),
@@ -468,7 +467,7 @@ namespace ValvoVio.WebInstaller
             // 0.76+0.23*(1-e^-1) ≈ 0.905, and seven steps give ≈ 0.968.
             float progress=0.76f+0.23f*(1f-(float)Math.Exp(-installSteps/3.0));
             Step(Localizer.Localize("جاري تثبيت ValvoVio "+version+"...","Installing ValvoVio "+version+"..."),
-                Localizer.Arabic ? text : Localizer.Localize("","This takes a minute or two."),progress);
+                Localizer.Arabic ? text : "This takes a minute or two.",progress);
         }
 
         /// <summary>
